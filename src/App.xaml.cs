@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Seltavio;
+
+public partial class App : Application
+{
+}
