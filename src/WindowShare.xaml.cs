@@ -151,9 +151,9 @@ namespace Seltavio
                 // Doubling single quotes keeps the id inside the SQL string literal. A null id is
                 // treated as empty.
                 string uID = (Settings.Default.UserId ?? string.Empty).Replace("'", "''");
-                // new_time holds Unix seconds. Both sides are UTC dates in SQLite, so "today"
-                // rolls over at UTC midnight.
-                string sql = $"SELECT count(1) FROM sp_facebook WHERE user_id='{uID}' AND strftime('%Y-%m-%d', new_time, 'unixepoch')=DATE('now')";
+                // new_time holds Unix seconds. Both sides are local dates, so "today" rolls over
+                // at local midnight, as the share quota does.
+                string sql = $"SELECT count(1) FROM sp_facebook WHERE user_id='{uID}' AND strftime('%Y-%m-%d', new_time, 'unixepoch', 'localtime')=DATE('now', 'localtime')";
                 int count = new CelSqlite().Scalar(sql);
                 return count;
             }
