@@ -106,13 +106,14 @@ public class CrawlingTests(StandInFixture fx)
     }
 
     [Fact]
-    public async Task FailedRequestsReturnTheirStatusOrMinusOne()
+    public async Task PagesWithoutProfileOrFailedRequestsAreNotSaved()
     {
         await fx.SignInNewUserAsync();
         Crawling crawling = new();
         string missing = fx.Root + "/fb/nobody.here";
         Assert.Equal(404, await crawling.CrawlingAsync(missing));
         Assert.Equal(2, crawling.CheckUrl(missing));
+        Assert.Equal(0, await crawling.CrawlingAsync(Settings.Default.FacebookUrl));
 
         Settings.Default.FacebookUrl = $"http://localhost:{StandInFixture.FreePort()}/fb";
         try
@@ -123,6 +124,7 @@ public class CrawlingTests(StandInFixture fx)
         {
             fx.UseStandIn();
         }
+        Assert.Equal(0, new CelSqlite().Scalar("SELECT count(1) FROM sp_facebook WHERE user_id=@u", new SQLiteParameter("@u", Settings.Default.UserId)));
     }
 
     [Fact]
