@@ -1,8 +1,11 @@
 // Stand-in for the program's own server (sign-in, settings, link lists, sharing, updates) and for
 // Facebook's profile pages, which can't be reached here. It serves both on one localhost port:
-// the server at /applogin and /app, Facebook under /fb. Its data lives in memory, filled from
-// data.json; every answer is computed from that data and from the request.
+// the server at /applogin and /app, its web pages (Root, /upgrade, /help, ...) as plain pages,
+// Facebook under /fb. Its data lives in memory, filled from data.json; every answer is computed
+// from that data and from the request. A sign-in token is computed from the account's data, so it
+// stays valid when the stand-in restarts.
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -24,7 +27,6 @@ public class StandIn
 {
     private readonly HttpListener _listener = new();
     private readonly object _lock = new();
-    private readonly Dictionary<string, string> _tokens = [];
     private readonly Dictionary<string, int> _exportCounts = [];
     private readonly Dictionary<string, JToken> _proxies = [];
     private readonly List<JObject> _shares = [];
@@ -80,6 +82,12 @@ public class StandIn
                     type = "text/html; charset=utf-8";
                     (status, body) = Facebook(path.Length > 3 ? path[4..] : "", host);
                 }
+                else if (context.Request.HttpMethod == "GET" && WebPages.Contains(path))
+                {
+                    type = "text/html; charset=utf-8";
+                    string page = WebUtility.HtmlEncode(context.Request.Url.PathAndQuery);
+                    body = $"<!DOCTYPE html><html><head><title>{page}</title></head><body>{page}: a page of the stand-in server.</body></html>";
+                }
                 else
                 {
                     (status, body) = (404, "{}");
@@ -97,6 +105,12 @@ public class StandIn
         context.Response.Close();
     }
 
+    /// <summary>The program's web pages that it opens in the browser; "" is Root itself.</summary>
+    private static readonly string[] WebPages = ["", "/upgrade", "/help", "/more", "/personal", "/forgotpw", "/r"];
+
+    private static string Token(JToken account) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes((string)account["user_id"]! + "/" + (string)account["password"]!)));
+
     private JObject Login(System.Collections.Specialized.NameValueCollection query)
     {
         JToken? account = Data["accounts"]!.FirstOrDefault(a => (string?)a["account"] == query["account"]);
@@ -109,11 +123,10 @@ public class StandIn
             return new JObject { ["result"] = 5 };
         }
         string userId = (string)account["user_id"]!;
-        _tokens[userId] = Guid.NewGuid().ToString("N");
         return new JObject
         {
             ["result"] = 1,
-            ["token"] = _tokens[userId],
+            ["token"] = Token(account),
             ["data"] = new JObject { ["account"] = account["account"], ["user_id"] = userId, ["level"] = account["level"] }
         };
     }
@@ -134,11 +147,11 @@ public class StandIn
                 return new JObject { ["result"] = 1, ["data"] = Data["userAgents"] };
         }
         // the rest belong to a signed-in user
-        if (!_tokens.TryGetValue(userId, out string? token) || token != (string?)request["token"])
+        JToken? account = Data["accounts"]!.FirstOrDefault(a => (string?)a["user_id"] == userId);
+        if (account is null || Token(account) != (string?)request["token"])
         {
             return new JObject { ["result"] = 0, ["msg"] = "token" };
         }
-        JToken account = Data["accounts"]!.First(a => (string?)a["user_id"] == userId);
         string exportKey = userId + "/" + DateTime.Now.ToString("yyyy-MM-dd");
         switch (action)
         {
