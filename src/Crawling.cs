@@ -165,7 +165,7 @@ public class Crawling
             else if (On("wa.me")) { fb.WhatsApp = First(fb.WhatsApp, value); }
             else if (!On("facebook.com", "fbcdn.net") && !websites.Contains(value)) { websites.Add(value); }
         }
-        fb.Websites = string.Join(",", websites);
+        fb.Websites = string.Join(" ", websites);
         // schema.org 数据（JSON-LD）中的分类和地址
         foreach (Match m in Regex.Matches(html, @"<script[^>]*application/ld\+json[^>]*>(.*?)</script>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
         {

@@ -95,7 +95,7 @@ namespace Seltavio
                 buttonLogin.IsEnabled = false;
                 string v = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                string reqUri = $"{Properties.Settings.Default.Root}/applogin?v={v}&account={acc}&pw={pw}";
+                string reqUri = $"{Properties.Settings.Default.Root}/applogin?v={v}&account={Uri.EscapeDataString(acc)}&pw={Uri.EscapeDataString(pw)}";
 
                 HttpResponseMessage responseMsg = await GlobalVars.GlobalHcApp.GetAsync(reqUri);
 
