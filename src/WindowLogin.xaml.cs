@@ -95,9 +95,10 @@ namespace Seltavio
                 buttonLogin.IsEnabled = false;
                 string v = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                string reqUri = $"{Properties.Settings.Default.Root}/applogin?v={v}&account={Uri.EscapeDataString(acc)}&pw={Uri.EscapeDataString(pw)}";
+                string reqUri = $"{Properties.Settings.Default.Root}/applogin?v={v}";
+                FormUrlEncodedContent form = new(new Dictionary<string, string> { ["account"] = acc, ["pw"] = pw });
 
-                HttpResponseMessage responseMsg = await GlobalVars.GlobalHcApp.GetAsync(reqUri);
+                HttpResponseMessage responseMsg = await GlobalVars.GlobalHcApp.PostAsync(reqUri, form);
 
                 string res = await responseMsg.Content.ReadAsStringAsync();
                 buttonLogin.Content = "登录";

@@ -68,9 +68,9 @@ public class StandIn
         {
             lock (_lock)
             {
-                if (path == "/applogin")
+                if (path == "/applogin" && context.Request.HttpMethod == "POST")
                 {
-                    body = Login(context.Request.QueryString).ToString();
+                    body = Login(System.Web.HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd())).ToString();
                 }
                 else if (path == "/app" && context.Request.HttpMethod == "POST")
                 {

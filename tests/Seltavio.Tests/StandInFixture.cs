@@ -55,7 +55,9 @@ public class StandInFixture : IDisposable
     {
         string userId = "test" + Interlocked.Increment(ref _users) + "-" + Guid.NewGuid().ToString("N")[..6];
         ((JArray)Server.Data["accounts"]!).Add(new JObject { ["account"] = userId + "@seltavio.test", ["password"] = "secret12", ["user_id"] = userId, ["level"] = 4 });
-        JObject res = JObject.Parse(await GlobalVars.GlobalHcApp.GetStringAsync($"{Root}/applogin?v=1&account={userId}@seltavio.test&pw=secret12"));
+        FormUrlEncodedContent form = new(new Dictionary<string, string> { ["account"] = userId + "@seltavio.test", ["pw"] = "secret12" });
+        HttpResponseMessage response = await GlobalVars.GlobalHcApp.PostAsync($"{Root}/applogin?v=1", form);
+        JObject res = JObject.Parse(await response.Content.ReadAsStringAsync());
         Settings.Default.UserId = (string)res["data"]!["user_id"]!;
         Settings.Default.Token = (string)res["token"]!;
         Settings.Default.Level = (int)res["data"]!["level"]!;
