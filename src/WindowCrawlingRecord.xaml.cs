@@ -41,12 +41,12 @@ namespace Seltavio
         {
             InitializeComponent();
 
-            // FbList is a plain property that raises no change notice, so it is assigned once and
-            // only cleared and refilled afterwards. Swapping in a new collection would not reach
-            // the grid.
-            this.DataContext = this;
-
+            // FbList is a plain property that raises no change notice, so it is assigned once,
+            // before the data context, and only cleared and refilled afterwards. Swapping in a new
+            // collection would not reach the grid.
             FbList = new ObservableCollection<FbProfile>();
+
+            this.DataContext = this;
         }
 
         private static string SqlText(string value)

@@ -246,10 +246,10 @@ namespace Seltavio
                 {
                     httpClientHandler = new HttpClientHandler();
                 }
-                HttpClient httpClient = new HttpClient(httpClientHandler);
+                using HttpClient httpClient = new HttpClient(httpClientHandler);
                 gridTestNet.Visibility = Visibility.Visible;
                 string reqUri = "https://www.google.com";
-                HttpResponseMessage responseMsg = await httpClient.GetAsync(reqUri);
+                using HttpResponseMessage responseMsg = await httpClient.GetAsync(reqUri);
                 gridTestNet.Visibility = Visibility.Hidden;
                 if (responseMsg.StatusCode == HttpStatusCode.OK)
                 {
