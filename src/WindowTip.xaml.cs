@@ -6,7 +6,7 @@ namespace Seltavio
     public partial class WindowTip : Window
     {
         private DispatcherTimer _timer;
-        private DispatcherTimer _faceOutTimer;
+        private DispatcherTimer _fadeOutTimer;
         private readonly string Msg;
         /// <summary>
         /// Seconds the notice stays fully opaque before fading. The default is 2.
@@ -64,12 +64,12 @@ namespace Seltavio
         {
             try
             {
-                _faceOutTimer = new DispatcherTimer();
+                _fadeOutTimer = new DispatcherTimer();
                 // DispatcherTimer cannot tick as often as 1 ms, so the fade speed depends on the
                 // dispatcher rather than on this value.
-                _faceOutTimer.Interval = TimeSpan.FromMilliseconds(1);
-                _faceOutTimer.Tick += FadeOut;
-                _faceOutTimer.Start();
+                _fadeOutTimer.Interval = TimeSpan.FromMilliseconds(1);
+                _fadeOutTimer.Tick += FadeOut;
+                _fadeOutTimer.Start();
                 _timer.Stop();
             }
             catch (Exception ex)
@@ -87,7 +87,7 @@ namespace Seltavio
                 Opacity -= 0.05;
                 if (Opacity < .3)
                 {
-                    _faceOutTimer.Stop();
+                    _fadeOutTimer.Stop();
                     Close();
                 }
             }
