@@ -61,13 +61,13 @@ namespace Seltavio
         {
             try
             {
-                float minTime = (float).5;
+                float minTime = 0.5f;
                 // Accepts an integer with no leading zero, or an integer part with one or two
                 // decimals. "0.5" and "12" pass; "0", ".5" and "0.125" are rejected.
                 Match matchMinTime = Regex.Match(textBoxMinTime.Text.Trim(), @"^(0|[1-9]\d*)(\.\d{1,2}$)|(^[1-9]\d*$)");
                 if (matchMinTime.Success == true)
                 {
-                    minTime = float.Parse(matchMinTime.Value.ToString());
+                    minTime = float.Parse(matchMinTime.Value);
                 }
                 else
                 {
@@ -77,17 +77,17 @@ namespace Seltavio
                 }
                 // "0.05" passes the format check but is rejected here, so the stored minimum is at
                 // least 0.1.
-                if (minTime < (float).1)
+                if (minTime < 0.1f)
                 {
                     textBoxMinTime.Focus();
                     MessageBox.Show("最小时间不可小于0.1秒", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                float maxTime = (float)1;
+                float maxTime = 1;
                 Match matchMaxTime = Regex.Match(textBoxMaxTime.Text.Trim(), @"^(0|[1-9]\d*)(\.\d{1,2}$)|(^[1-9]\d*$)");
                 if (matchMaxTime.Success == true)
                 {
-                    maxTime = float.Parse(matchMaxTime.Value.ToString());
+                    maxTime = float.Parse(matchMaxTime.Value);
                 }
                 else
                 {
@@ -103,11 +103,11 @@ namespace Seltavio
                     MessageBox.Show("最大时间最少是最小时间的2倍", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                float intervalTime = (float)5;
+                float intervalTime = 5;
                 Match matchIntervalTime = Regex.Match(textBoxIntervalTime.Text.Trim(), @"^(0|[1-9]\d*)(\.\d{1,2}$)|(^[1-9]\d*$)");
                 if (matchIntervalTime.Success == true)
                 {
-                    intervalTime = float.Parse(matchIntervalTime.Value.ToString());
+                    intervalTime = float.Parse(matchIntervalTime.Value);
                 }
                 else
                 {
@@ -116,7 +116,7 @@ namespace Seltavio
                     return;
                 }
                 // "0.5" passes the format check but fails here. The interval is at least 1 second.
-                if (intervalTime < (float)1)
+                if (intervalTime < 1)
                 {
                     textBoxIntervalTime.Focus();
                     MessageBox.Show("间隔时间最少1秒", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
