@@ -286,93 +286,93 @@ namespace Seltavio
 
                                 if ((bool)checkBoxName.IsChecked) 
                                 {
-                                    worksheet.Cell(row, col).Value = item.Name.ToString();
+                                    worksheet.Cell(row, col).Value = item.Name;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxPhone.IsChecked) 
                                 { 
-                                    worksheet.Cell(row, col).Value = item.Phone.ToString();
+                                    worksheet.Cell(row, col).Value = item.Phone;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxEmail.IsChecked) 
                                 {
-                                    worksheet.Cell(row, col).Value = item.Email.ToString();
+                                    worksheet.Cell(row, col).Value = item.Email;
                                     col++;
                                 }
                                     
 
                                 if ((bool)checkBoxAddress.IsChecked) 
                                 {
-                                    worksheet.Cell(row, col).Value = item.Address.ToString();
+                                    worksheet.Cell(row, col).Value = item.Address;
                                     col++;
                                 }
                                     
 
                                 if ((bool)checkBoxWebsites.IsChecked) 
                                 {
-                                    worksheet.Cell(row, col).Value = item.Websites.ToString();
+                                    worksheet.Cell(row, col).Value = item.Websites;
                                     col++;
                                 }
                                     
 
                                 if ((bool)checkBoxInstagram.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Instagram.ToString();
+                                    worksheet.Cell(row, col).Value = item.Instagram;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxTwitter.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Twitter.ToString();
+                                    worksheet.Cell(row, col).Value = item.Twitter;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxTiktok.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Tiktok.ToString();
+                                    worksheet.Cell(row, col).Value = item.Tiktok;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxYoutube.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Youtube.ToString();
+                                    worksheet.Cell(row, col).Value = item.Youtube;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxLinkedin.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Linkedin.ToString();
+                                    worksheet.Cell(row, col).Value = item.Linkedin;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxLine.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Line.ToString();
+                                    worksheet.Cell(row, col).Value = item.Line;
                                     col++;
                                 }
                                     
                                 if ((bool)checkBoxWhatsApp.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.WhatsApp.ToString();
+                                    worksheet.Cell(row, col).Value = item.WhatsApp;
                                     col++;
                                 }
                                 
                                 if ((bool)checkBoxCategory.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Category.ToString();
+                                    worksheet.Cell(row, col).Value = item.Category;
                                     col++;
                                 }
 
                                 if ((bool)checkBoxUrl.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Url.ToString();
+                                    worksheet.Cell(row, col).Value = item.Url;
                                     col++;
                                 }
                                 if ((bool)checkBoxIntroduction.IsChecked)
                                 {
-                                    worksheet.Cell(row, col).Value = item.Introduction.ToString();
+                                    worksheet.Cell(row, col).Value = item.Introduction;
                                     col++;
                                 }
 
