@@ -106,7 +106,6 @@ namespace Seltavio
         {
             try
             {
-                int count = int.Parse(comboBoxCount.SelectedValue.ToString());
                 GetCrawlingRecord(1, _count);
             }
             catch (Exception ex)
@@ -558,8 +557,6 @@ namespace Seltavio
             try
             {
                 string userId = SqlText(Settings.Default.UserId);
-
-                IList profiles = dataGridCrawlRecord.SelectedItems;
 
                 // Deletes every row of this user whose score is below 1, across all pages. The
                 // grid selection plays no part. This is the rule the button treats as "no contact
