@@ -154,8 +154,7 @@ namespace Seltavio
                 // new_time holds Unix seconds. Both sides are local dates, so "today" rolls over
                 // at local midnight, as the share quota does.
                 string sql = $"SELECT count(1) FROM sp_facebook WHERE user_id='{uID}' AND strftime('%Y-%m-%d', new_time, 'unixepoch', 'localtime')=DATE('now', 'localtime')";
-                int count = new CelSqlite().Scalar(sql);
-                return count;
+                return new CelSqlite().Scalar(sql);
             }
             catch (Exception ex)
             {
@@ -220,7 +219,6 @@ namespace Seltavio
                         return;
                     }
                 }
-                int shareCount = GetCrawlingCount() + Settings.Default.ShareCount;
                 int shareTimes = 5;
                 if (level == 1)
                 {
